@@ -340,7 +340,7 @@ namespace SimpleForm
         /// </summary>
         private void InitialiseLog()
         {
-            string FilePath = Path.Combine(_filepath, "ScriptLog.txt");
+            string FilePath = _logFilepath;
             if (File.Exists(FilePath))
             {
                 try

@@ -105,5 +105,24 @@ namespace DBtools.Tests
                 Assert.Equal(new string[] { "customers.sql", "orders.sql", "system_log.sql" }, db.Files("tables"));
             }
         }
+
+        [Fact]
+        public void EachRunEmptiesTheErrorLogAndGoesOnPastAFolderThatCantBeMade()
+        {
+            using (TestDatabase db = new TestDatabase("CREATE TABLE orders (id int); CREATE VIEW order_ids AS SELECT id FROM orders"))
+            {
+                string views = Path.Combine(db.Folder, "views");
+                File.WriteAllText(views, "");
+
+                db.Script(TestDatabase.Socket, "*");
+                db.Script(TestDatabase.Socket, "*");
+
+                string[] log = File.ReadAllLines(Path.Combine(db.Folder, "scriptLog.txt"));
+                Assert.Single(log);
+                Assert.Contains(": " + views + " ", log[0]);
+                Assert.Matches(@"\d:\d\d:\d\d", log[0]);
+                Assert.Equal(new string[] { "orders.sql" }, db.Files("tables"));
+            }
+        }
     }
 }
