@@ -21,7 +21,7 @@ namespace TextUtils
             
     
 			// loop through entire string and parse it
-			for(counter = 0; counter + delimiter.Length < (expression.Length - 1); counter++)
+			for(counter = 0; counter + delimiter.Length <= expression.Length; counter++)
 			{
 				
 				if(qualifier != null && string.Compare(expression.Substring(counter,qualifier.Length) ,qualifier ,ignoreCase) == 0)
