@@ -134,8 +134,8 @@ namespace Microsoft.SqlServer.Management.Smo
             foreach (object[] row in Query(sql, values))
             {
                 T item = new T();
-                item.Database = this;
-                item.Oid = (uint)row[0];
+                item._database = this;
+                item._oid = (uint)row[0];
                 item.Name = (string)row[1];
                 objects.Add(item);
             }
@@ -191,8 +191,8 @@ namespace Microsoft.SqlServer.Management.Smo
     /// </summary>
     public abstract class ScriptObject
     {
-        internal Database Database;
-        internal long Oid;
+        internal Database _database;
+        internal long _oid;
 
         public string Name { get; internal set; }
 
@@ -201,7 +201,7 @@ namespace Microsoft.SqlServer.Management.Smo
         public StringCollection Script(ScriptingOptions options)
         {
             StringCollection script = new StringCollection();
-            foreach (object[] row in Database.Query(ScriptSql, Oid, options.DriDefaults, options.DriAllConstraints, options.Indexes))
+            foreach (object[] row in _database.Query(ScriptSql, _oid, options.DriDefaults, options.DriAllConstraints, options.Indexes))
                 script.Add((string)row[0]);
             return script;
         }
@@ -215,7 +215,7 @@ namespace Microsoft.SqlServer.Management.Smo
     {
         public List<Trigger> Triggers
         {
-            get { return Database.Read<Trigger>("SELECT oid, tgname FROM pg_trigger WHERE tgrelid = $1 AND NOT tgisinternal ORDER BY 2", Oid); }
+            get { return _database.Read<Trigger>("SELECT oid, tgname FROM pg_trigger WHERE tgrelid = $1 AND NOT tgisinternal ORDER BY 2", _oid); }
         }
 
         internal override string ScriptSql
