@@ -23,7 +23,7 @@ namespace SimpleForm
         private string _username;
         private string _password;
         private string _scriptFilepath;
-        private string _scriptFilepath1;
+        private string _triggerScriptFilepath;
         private bool _multipleFiles;
         private static string _mask;
         private static bool _case_sensitivity;
@@ -94,10 +94,10 @@ namespace SimpleForm
 
             Console.Write("\r\nScripting tables\r\n----------------\r\n");
             _scriptFilepath = Path.Combine(_filepath, "tables");
-            _scriptFilepath1 = Path.Combine(_filepath, "triggers");
+            _triggerScriptFilepath = Path.Combine(_filepath, "triggers");
             // The single '&' evaluates both checks, so both folders are created even when the
             // first check fails.
-            if (CheckDirectory(_scriptFilepath) & CheckDirectory(_scriptFilepath1))
+            if (CheckDirectory(_scriptFilepath) & CheckDirectory(_triggerScriptFilepath))
             {
                 foreach (Microsoft.SqlServer.Management.Smo.Table tbl in db.Tables)
                 {
@@ -134,13 +134,13 @@ namespace SimpleForm
                             Console.Write(trg.Name + "\r\n");
                             try
                             {
-                                ClearFile(Path.Combine(_scriptFilepath1, trg.Name + ".sql"));
+                                ClearFile(Path.Combine(_triggerScriptFilepath, trg.Name + ".sql"));
                                 StringCollection script = trg.Script(scriptOptions);
                                 foreach (string line in script)
                                 {
-                                    AppendText(Path.Combine(_scriptFilepath1, (_multipleFiles ? trg.Name + ".sql" : "triggers.sql")), line + "\r\nGO\r\n");
+                                    AppendText(Path.Combine(_triggerScriptFilepath, (_multipleFiles ? trg.Name + ".sql" : "triggers.sql")), line + "\r\nGO\r\n");
                                 }
-                                StripFile(Path.Combine(_scriptFilepath1, (_multipleFiles ? trg.Name + ".sql" : "triggers.sql")), new string[] { "[", "]" });
+                                StripFile(Path.Combine(_triggerScriptFilepath, (_multipleFiles ? trg.Name + ".sql" : "triggers.sql")), new string[] { "[", "]" });
                             }
                             catch (Exception ex)
                             {
