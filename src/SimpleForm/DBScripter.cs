@@ -340,13 +340,12 @@ namespace SimpleForm
         /// </summary>
         private void InitialiseLog()
         {
-            string FilePath = _logFilepath;
-            if (File.Exists(FilePath))
+            if (File.Exists(_logFilepath))
             {
                 try
                 {
-                    File.Delete(FilePath);
-                    OpenFile(FilePath);
+                    File.Delete(_logFilepath);
+                    OpenFile(_logFilepath);
                     _logging = true;
                 }
                 catch
@@ -358,7 +357,7 @@ namespace SimpleForm
             {
                 try
                 {
-                    OpenFile(FilePath);
+                    OpenFile(_logFilepath);
                     _logging = true;
                 }
                 catch
