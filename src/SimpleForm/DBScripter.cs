@@ -2,6 +2,7 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Collections;
+using System.Text.RegularExpressions;
 using TextUtils;
 using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Management.Common;
@@ -29,6 +30,26 @@ namespace SimpleForm
         private static bool _case_sensitivity;
         private bool _logging;
         private bool _isTrusted;
+        // Text whose square brackets StripFile keeps: quoted text, such as a LIKE pattern, and
+        // names that need their brackets, being no plain name or a reserved word.
+        private const string KeptBrackets = @"'[^']*'|""[^""]*""|\[(?![A-Za-z_][\w@#$]*\](?!\]))(?:[^\]]|\]\])*\]|"
+            + @"\[(?:ADD|ALL|ALTER|AND|ANY|AS|ASC|AUTHORIZATION|BACKUP|BEGIN|BETWEEN|BREAK|BROWSE|BULK|BY|"
+            + "CASCADE|CASE|CHECK|CHECKPOINT|CLOSE|CLUSTERED|COALESCE|COLLATE|COLUMN|COMMIT|COMPUTE|"
+            + "CONSTRAINT|CONTAINS|CONTAINSTABLE|CONTINUE|CONVERT|CREATE|CROSS|CURRENT|CURRENT_DATE|"
+            + "CURRENT_TIME|CURRENT_TIMESTAMP|CURRENT_USER|CURSOR|DATABASE|DBCC|DEALLOCATE|DECLARE|DEFAULT|"
+            + "DELETE|DENY|DESC|DISK|DISTINCT|DISTRIBUTED|DOUBLE|DROP|DUMP|ELSE|END|ERRLVL|ESCAPE|EXCEPT|"
+            + "EXEC|EXECUTE|EXISTS|EXIT|EXTERNAL|FETCH|FILE|FILLFACTOR|FOR|FOREIGN|FREETEXT|FREETEXTTABLE|"
+            + "FROM|FULL|FUNCTION|GOTO|GRANT|GROUP|HAVING|HOLDLOCK|IDENTITY|IDENTITY_INSERT|IDENTITYCOL|IF|"
+            + "IN|INDEX|INNER|INSERT|INTERSECT|INTO|IS|JOIN|KEY|KILL|LEFT|LIKE|LINENO|LOAD|MERGE|NATIONAL|"
+            + "NOCHECK|NONCLUSTERED|NOT|NULL|NULLIF|OF|OFF|OFFSETS|ON|OPEN|OPENDATASOURCE|OPENQUERY|"
+            + "OPENROWSET|OPENXML|OPTION|OR|ORDER|OUTER|OVER|PERCENT|PIVOT|PLAN|PRECISION|PRIMARY|PRINT|"
+            + "PROC|PROCEDURE|PUBLIC|RAISERROR|READ|READTEXT|RECONFIGURE|REFERENCES|REPLICATION|RESTORE|"
+            + "RESTRICT|RETURN|REVERT|REVOKE|RIGHT|ROLLBACK|ROWCOUNT|ROWGUIDCOL|RULE|SAVE|SCHEMA|"
+            + "SECURITYAUDIT|SELECT|SEMANTICKEYPHRASETABLE|SEMANTICSIMILARITYDETAILSTABLE|"
+            + "SEMANTICSIMILARITYTABLE|SESSION_USER|SET|SETUSER|SHUTDOWN|SOME|STATISTICS|SYSTEM_USER|TABLE|"
+            + "TABLESAMPLE|TEXTSIZE|THEN|TO|TOP|TRAN|TRANSACTION|TRIGGER|TRUNCATE|TRY_CONVERT|TSEQUAL|"
+            + "UNION|UNIQUE|UNPIVOT|UPDATE|UPDATETEXT|USE|USER|VALUES|VARYING|VIEW|WAITFOR|WHEN|WHERE|"
+            + @"WHILE|WITH|WITHIN|WRITETEXT)\]";
 
         /// <summary>
         /// Arguments by position: server, database, output path, one-file-per-object flag, name
@@ -74,8 +95,8 @@ namespace SimpleForm
 
         /// <summary>
         /// Every type follows the same steps: make sure the folder exists, filter by name, delete
-        /// the old file, append each script batch followed by GO, then remove square brackets and
-        /// tabs.
+        /// the old file, append each script batch followed by GO, then remove square brackets (but
+        /// those StripFile keeps) and tabs.
         /// </summary>
         private void ScriptDatabase(Microsoft.SqlServer.Management.Smo.Database db)
         {
@@ -99,6 +120,12 @@ namespace SimpleForm
             // first check fails.
             if (CheckDirectory(_scriptFilepath) & CheckDirectory(_triggerScriptFilepath))
             {
+                // The combined files are cleared once here; the per-object clear below misses them.
+                if (!_multipleFiles)
+                {
+                    ClearFile(Path.Combine(_scriptFilepath, "tables.sql"));
+                    ClearFile(Path.Combine(_triggerScriptFilepath, "triggers.sql"));
+                }
                 foreach (Microsoft.SqlServer.Management.Smo.Table tbl in db.Tables)
                 {
                     if (IsValidObject(tbl.Name) & StringUtils.Match(tbl.Name, _mask, _case_sensitivity))
@@ -156,6 +183,8 @@ namespace SimpleForm
             _scriptFilepath = Path.Combine(_filepath, "views");
             if (CheckDirectory(_scriptFilepath))
             {
+                if (!_multipleFiles)
+                    ClearFile(Path.Combine(_scriptFilepath, "views.sql"));
                 foreach (Microsoft.SqlServer.Management.Smo.View vw in db.Views)
                 {
                     if (IsValidObject(vw.Name) & StringUtils.Match(vw.Name, _mask, _case_sensitivity))
@@ -184,6 +213,8 @@ namespace SimpleForm
             _scriptFilepath = Path.Combine(_filepath, "procedures");
             if (CheckDirectory(_scriptFilepath))
             {
+                if (!_multipleFiles)
+                    ClearFile(Path.Combine(_scriptFilepath, "sprocs.sql"));
                 foreach (StoredProcedure sp in db.StoredProcedures)
                 {
                     if (IsValidObject(sp.Name) & StringUtils.Match(sp.Name, _mask, _case_sensitivity))
@@ -212,6 +243,8 @@ namespace SimpleForm
             _scriptFilepath = Path.Combine(_filepath, "functions");
             if (CheckDirectory(_scriptFilepath))
             {
+                if (!_multipleFiles)
+                    ClearFile(Path.Combine(_scriptFilepath, "functions.sql"));
                 foreach (UserDefinedFunction uf in db.UserDefinedFunctions)
                 {
                     if (IsValidObject(uf.Name) & StringUtils.Match(uf.Name, _mask, _case_sensitivity))
@@ -242,6 +275,8 @@ namespace SimpleForm
             // other version leaves the folder empty.
             if (CheckDirectory(_scriptFilepath) & db.Version == SQL2005)
             {
+                if (!_multipleFiles)
+                    ClearFile(Path.Combine(_scriptFilepath, "assemblies.sql"));
                 foreach (SqlAssembly sa in db.Assemblies)
                 {
                     if (IsValidObject(sa.Name) & StringUtils.Match(sa.Name, _mask, _case_sensitivity))
@@ -379,7 +414,7 @@ namespace SimpleForm
                 return false;
             if (objectString.StartsWith("tmp") | objectString.StartsWith("TEMP") | objectString.StartsWith("dt_"))
                 return false;
-            if (StringUtils.Match(objectString, @"\d{8}$", _case_sensitivity))
+            if (Regex.IsMatch(objectString, @"^\d{8}$"))
                 return false;                
             // The "syst" test lets names such as "system..." through while still skipping other
             // "sys" names.
@@ -399,8 +434,8 @@ namespace SimpleForm
         }
 
         /// <summary>
-        /// Replaces each tab with two spaces, then removes every item in stripList in order. Each
-        /// step works on the result of the step before it.
+        /// Replaces each tab with two spaces, then removes every item in stripList in order, except
+        /// in the text that KeptBrackets matches. Each step works on the result of the step before it.
         /// </summary>
         private void StripFile(string filepath, string[] stripList)
         {
@@ -418,14 +453,14 @@ namespace SimpleForm
                 foreach (string strip in stripList)
                 {
                     string value = (string)list[list.Count - 1];
-                    list.Add(value.Replace(strip, ""));
+                    list.Add(Regex.Replace(value, KeptBrackets + "|" + Regex.Escape(strip), delegate(Match m) { return m.Value == strip ? "" : m.Value; }, RegexOptions.IgnoreCase));
                 }
                 fs.Write((string)list[list.Count - 1]);
             }
         }
 
         /// <summary>
-        /// A write failure is ignored, so a batch can be missing from a file without any log entry.
+        /// A write failure is logged and the run goes on, so a batch can be missing from a file.
         /// </summary>
         private void AppendText(string filePath, string message)
         {
@@ -438,8 +473,10 @@ namespace SimpleForm
                     FW.Close();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                if (_logging)
+                    LogError(ex, filePath);
             }
         }
 
@@ -453,9 +490,10 @@ namespace SimpleForm
             {
                 _isTrusted = false;
                 _username = _serverName.Substring(0, _serverName.IndexOf(":"));
-                _password = _serverName.Substring(_serverName.IndexOf(":") + 1, (_serverName.IndexOf("@") - (_serverName.IndexOf(":") + 1)));
-                // Only the part after '@' is kept, so the connection uses the bare server name.
-                _serverName = _serverName.Substring(_serverName.IndexOf("@") + 1, (_serverName.Length - _serverName.IndexOf("@") - 1));
+                _password = _serverName.Substring(_serverName.IndexOf(":") + 1, (_serverName.LastIndexOf("@") - (_serverName.IndexOf(":") + 1)));
+                // Only the part after the last '@' is kept, so the connection uses the bare server
+                // name and the password may hold '@'.
+                _serverName = _serverName.Substring(_serverName.LastIndexOf("@") + 1, (_serverName.Length - _serverName.LastIndexOf("@") - 1));
             }
             else
             {

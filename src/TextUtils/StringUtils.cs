@@ -48,8 +48,9 @@ namespace TextUtils
 		}
 
         /// <summary>
-        /// Wildcard match over the whole string: '?' is any one character and '*' is any run. Dots
-        /// match only a literal dot. For example, "usp_*" matches "usp_GetUser" but not "x_usp_a".
+        /// Wildcard match over the whole string: '?' is any one character and '*' is any run. Any
+        /// other character, such as a dot, matches only itself. For example, "usp_*" matches
+        /// "usp_GetUser" but not "x_usp_a".
         /// </summary>
         public static bool Match(string eval, string pattern, bool caseSensitive)
         {
@@ -61,10 +62,10 @@ namespace TextUtils
                 pattern = pattern.ToLower();
             }
 
-            // The dot is escaped before '?' becomes '.', so only the wildcard turns into a regex
-            // dot.
-            pattern = "^" + pattern.Replace(".", @"\.") + "$";
-            pattern = pattern.Replace('?', '.').Replace("*", ".*");
+            // Every character is escaped before the escaped '?' and '*' become '.' and '.*', so only
+            // the wildcards turn into regex syntax.
+            pattern = "^" + Regex.Escape(pattern) + "$";
+            pattern = pattern.Replace(@"\?", ".").Replace(@"\*", ".*");
             // A pattern that is not a valid regex counts as no match instead of throwing.
             try
             {

@@ -58,13 +58,17 @@ namespace DBtools.Tests
                 + "CREATE FUNCTION order_touch() RETURNS trigger LANGUAGE plpgsql AS 'BEGIN RETURN NEW; END';"
                 + "CREATE TRIGGER orders_touch BEFORE INSERT ON orders FOR EACH ROW EXECUTE FUNCTION order_touch()"))
             {
+                db.Script(TestDatabase.Socket, "*", false);
+                db.Script(TestDatabase.Socket, "*", false);
                 db.Script(TestDatabase.Socket, "*");
                 db.Script(TestDatabase.Socket, "*");
 
-                Assert.Equal("CREATE TABLE public.orders (\n  id integer NOT NULL,\n  code text DEFAULT 'a1'::text NULL\n)" + Go
+                Assert.Equal("CREATE TABLE public.orders (\n  id integer NOT NULL,\n  code text DEFAULT 'a[1]'::text NULL\n)" + Go
                     + "ALTER TABLE public.orders ADD CONSTRAINT orders_pkey PRIMARY KEY (id)" + Go, db.Read("tables", "orders"));
                 Assert.Equal("CREATE TRIGGER orders_touch BEFORE INSERT ON public.orders FOR EACH ROW EXECUTE FUNCTION order_touch()" + Go,
                     db.Read("triggers", "orders_touch"));
+                Assert.Equal(db.Read("tables", "orders"), db.Read("tables", "tables"));
+                Assert.Equal(db.Read("triggers", "orders_touch"), db.Read("triggers", "triggers"));
             }
         }
 
@@ -73,7 +77,7 @@ namespace DBtools.Tests
         {
             using (TestDatabase db = new TestDatabase("CREATE EXTENSION pgcrypto; CREATE TABLE orders (id int);"
                 + "CREATE VIEW order_ids AS SELECT id FROM orders;"
-                + "CREATE PROCEDURE order_clear() LANGUAGE sql AS 'DELETE FROM orders';"
+                + "CREATE PROCEDURE order_clear() LANGUAGE sql AS 'DELETE FROM orders WHERE id::text LIKE ''[1-3]%'' -- [orders], not [order] or [old orders]';"
                 + "CREATE FUNCTION order_count() RETURNS bigint LANGUAGE sql AS 'SELECT count(*) FROM orders'"))
             {
                 db.Script(TestDatabase.Socket, "*");
@@ -81,7 +85,7 @@ namespace DBtools.Tests
                 Assert.StartsWith("CREATE VIEW public.order_ids AS\n SELECT", db.Read("views", "order_ids"));
                 Assert.EndsWith("FROM orders;" + Go, db.Read("views", "order_ids"));
                 Assert.StartsWith("CREATE OR REPLACE PROCEDURE public.order_clear()", db.Read("procedures", "order_clear"));
-                Assert.Contains("DELETE FROM orders", db.Read("procedures", "order_clear"));
+                Assert.Contains("DELETE FROM orders WHERE id::text LIKE '[1-3]%' -- orders, not [order] or [old orders]", db.Read("procedures", "order_clear"));
                 Assert.StartsWith("CREATE OR REPLACE FUNCTION public.order_count()", db.Read("functions", "order_count"));
                 Assert.StartsWith("CREATE EXTENSION pgcrypto VERSION '", db.Read("assemblies", "pgcrypto"));
             }

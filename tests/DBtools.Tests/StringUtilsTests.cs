@@ -23,6 +23,7 @@ namespace DBtools.Tests
             Assert.True(StringUtils.Match("ab", "a?", false));
             Assert.False(StringUtils.Match("abc", "a?", false));
             Assert.False(StringUtils.Match("abc", "a.c", false));
+            Assert.True(StringUtils.Match("a+b(1)$", "A+B(?)$", false));
             Assert.False(StringUtils.Match("a", "[", false));
         }
     }

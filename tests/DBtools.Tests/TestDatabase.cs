@@ -40,12 +40,12 @@ namespace DBtools.Tests
         }
 
         /// <summary>
-        /// Runs the scripter as Scripter.Main sets it going, and returns what it wrote on the
-        /// console.
+        /// Runs the scripter as Scripter.Main sets it going (one file per object unless told), and
+        /// returns what it wrote on the console.
         /// </summary>
-        public string Script(string server, string mask)
+        public string Script(string server, string mask, bool multipleFiles = true)
         {
-            return Capture(delegate { new SimpleForm.DBScripter(server, Name, Folder, true, mask).RunScriptProcess(); });
+            return Capture(delegate { new SimpleForm.DBScripter(server, Name, Folder, multipleFiles, mask).RunScriptProcess(); });
         }
 
         public static string Capture(Action action)
